@@ -84,6 +84,20 @@ namespace BrasaVo.Tests
         }
 
         [Fact]
+        public void AFullSwapLeavesAnItemTheDatabaseNoLongerKnows()
+        {
+            Start();
+            Run(HelmetOnStand);
+            GameObject bronze = ObjectDB.instance.m_items.Find(p => p.name == "HelmetBronze");
+            ObjectDB.instance.m_items.Remove(bronze);
+            Run("block on", "down 0", "up");
+            ObjectDB.instance.m_items.Add(bronze);
+            string said = Run("show");
+            Assert.Contains("stand: 0 HelmetBronze", said);
+            Assert.Contains("worn: helmet HelmetLeather", said);
+        }
+
+        [Fact]
         public void ALongHoldLetsTheGameDropThePiece()
         {
             Start();

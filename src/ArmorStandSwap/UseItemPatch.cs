@@ -235,6 +235,8 @@ namespace BrasaVo.ArmorStandSwap
             for (int i = 0; i < slots.Count; i++)
             {
                 ItemDrop.ItemData fromStand = ReadAttachedItem(stand, nview, i);
+                // A slot holding an unknown item is not empty: nothing is put over it.
+                if (fromStand == null && stand.GetAttachedItem(i) != 0) continue;
                 // Without a full swap, only occupied stand slots are considered. A full swap also
                 // fills empty slots with worn pieces.
                 if (fromStand == null && !everything) continue;
@@ -358,7 +360,7 @@ namespace BrasaVo.ArmorStandSwap
             {
                 CorePlugin.Log.LogWarning("ArmorStandSwap: unknown item " + prefab +
                     " on stand slot " + slot + "; leaving it alone");
-                // Treated as empty. The item is never read, so it cannot end up in the inventory.
+                // Not read, so it cannot end up in the inventory; Swap keeps its slot out of the plan.
                 return null;
             }
 
