@@ -283,17 +283,17 @@ namespace BrasaVo.ArmorStandSwap
             // Each item coming off the stand with nothing going back needs a free slot;
             // all trades together need one more.
             int needed = plan.Count(p => p.FromStand != null && p.FromPlayer == null);
-            int fromAnotherSlot = plan.Count(p => p.FromStand != null && p.FromPlayer != null);
+            int trades = plan.Count(p => p.FromStand != null && p.FromPlayer != null);
             // Example: two pieces arriving with nothing back plus three trades gives needed 2,
             // transient 2 + 1 = 3.
-            int transient = needed + (fromAnotherSlot > 0 ? 1 : 0);
+            int transient = needed + (trades > 0 ? 1 : 0);
             if (transient > inventory.GetEmptySlots())
             {
                 player.Message(MessageHud.MessageType.Center, transient == 1
                     ? Texts.Get("brasavo_stand_need_slot")
                     : Texts.Get("brasavo_stand_need_slots", transient.ToString(), needed.ToString()));
                 CorePlugin.Log.LogInfo("ArmorStandSwap: refused, " + inventory.GetEmptySlots() + " free slot(s) but " +
-                    transient + " needed (" + fromAnotherSlot + " trade(s) sharing one slot, " + needed + " arriving " +
+                    transient + " needed (" + trades + " trade(s) sharing one slot, " + needed + " arriving " +
                     "with no counterpart)");
                 return false;
             }
